@@ -9,6 +9,8 @@ partial class ConfigManager
 {
     private const string DEFAULT_CONFIG_FILE = "scarecrow_conf.xml";
 
+    private XmlDocument xml_config;
+
     /// <summary>
     /// XmlResolver is null so the config cannot pull in external entities or DTDs while loading.
     /// </summary>

@@ -151,3 +151,28 @@ public class LicenseManager
 
     }
 }
+
+/// <summary>
+/// net48 has no ECDsa.ImportFromPem: this imports a P-384 public key from its PEM text. The
+/// SubjectPublicKeyInfo ends in the uncompressed point, X then Y, 48 bytes each.
+/// </summary>
+static class ecdsa_pem_import
+{
+    public static void ImportFromPem(this ECDsa key, string pem)
+    {
+        string base64 = string.Concat(pem.Split('\n')
+            .Select(line => line.Trim())
+            .Where(line => !line.StartsWith("-----")));
+        byte[] key_info = Convert.FromBase64String(base64);
+
+        key.ImportParameters(new ECParameters
+        {
+            Curve = ECCurve.NamedCurves.nistP384,
+            Q = new ECPoint
+            {
+                X = key_info.Skip(key_info.Length - 96).Take(48).ToArray(),
+                Y = key_info.Skip(key_info.Length - 48).ToArray()
+            }
+        });
+    }
+}

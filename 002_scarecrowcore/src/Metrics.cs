@@ -1,9 +1,7 @@
 using DeviceId;
 using DeviceId.Components;
 using DeviceId.Formatters;
-using DeviceId.Windows;
 using DeviceId.Encoders;
-using DeviceId.Windows.Wmi;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
@@ -66,6 +64,21 @@ namespace scarecrow_core
                 return false;
 
             }
+        }
+
+        /// <summary>
+        /// Hashes the machine name, OS version and MAC addresses, so the id stays the same across
+        /// installs on one machine.
+        /// </summary>
+        public void create_device_id()
+        {
+            device_id = new DeviceIdBuilder()
+                .AddMachineName()
+                .AddOsVersion()
+                .AddMacAddress()
+                .UseFormatter(new HashDeviceIdFormatter(() => System.Security.Cryptography.SHA256.Create(), new Base64UrlByteArrayEncoder()))
+                .ToString();
+            Trace.WriteLine($"Device ID: {device_id}", "info");
         }
 
 

@@ -141,14 +141,13 @@ public class ProcessManager
     }
 
     /// <summary>
-    /// stop_process removes entries from the dictionary being enumerated, so the loop throws after
-    /// the first successful stop.
+    /// stop_process removes entries from the dictionary, so the loop runs over a copy of its keys.
     /// </summary>
     public bool stop_all_processes()
     {
-        foreach (KeyValuePair<int, string> kvp in scarecrow_processes)
+        foreach (int process_id in scarecrow_processes.Keys.ToList())
         {
-            stop_process(kvp.Key);
+            stop_process(process_id);
         }
 
         scarecrow_processes.Clear();

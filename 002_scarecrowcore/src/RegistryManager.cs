@@ -38,7 +38,7 @@ public class RegistryManager
         if (registry_root == @"HKEY_LOCAL_MACHINE")
         {
             //break apart registry key
-            string[]  str_components = new_registry_key.Split(@"\\", StringSplitOptions.None);
+            string[]  str_components = new_registry_key.Split(new[] { @"\\" }, StringSplitOptions.None);
 
             string reg_key_root = "";
             int count = 0;

@@ -69,7 +69,14 @@ namespace scarecrow_core
             Trace.WriteLine($"EWD: {executableLocation}", "info");
 
             string token = "<LICENSE_TOKEN>";
-            license_manager.set_license_token(token);
+            try
+            {
+                license_manager.set_license_token(token);
+            }
+            catch (Exception err)
+            {
+                Trace.WriteLine($"Problem loading license token, staying FREE: {err}", "error");
+            }
             Trace.WriteLine($"Scarecrow Version: {license_manager.get_license_level()}", "info");
 
             // PRO_VERSION is only ever set to true here and is never reset.
