@@ -91,12 +91,16 @@ namespace scarecrow_tests
             var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Scarecrow");
             key.DeleteValue("autostart", false);
             AutoStartup.autostart_registry_on();
+            // Under Mono, closing one handle to a key drops every other open handle to it, so each
+            // check opens the key again.
+            key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow", true);
             Assert.DoesNotContain("autostart", key.GetValueNames());
             key.SetValue("autostart", 0);
+            key.Close();
             AutoStartup.autostart_registry_on();
-            Assert.Equal(1, key.GetValue("autostart"));
+            Assert.Equal(1, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow").GetValue("autostart"));
             AutoStartup.autostart_registry_off();
-            Assert.Equal(0, key.GetValue("autostart"));
+            Assert.Equal(0, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow").GetValue("autostart"));
 
             AutoStartup.delete_autostart_schedule_task();
             Assert.True(AutoStartup.delete_autostart_schedule_task());

@@ -18,7 +18,7 @@ namespace scarecrow_core
         {
             // Opening HKLM for writing needs elevation; a missing key yields null and the next
             // line throws.
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow", true);
+            using RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow", true);
 
             if (reg.GetValueNames().Contains("autostart"))
             {
@@ -32,7 +32,7 @@ namespace scarecrow_core
         /// </summary>
         public static void autostart_registry_off()
         {
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow", true);
+            using RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow", true);
 
             if (reg.GetValueNames().Contains("autostart"))
             {
@@ -96,7 +96,7 @@ namespace scarecrow_core
         /// </summary>
         private static bool scarecrow_startup_test_exists()
         {
-            if (new TaskService().RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
+            if (TaskService.Instance.RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
             {
                 return true;
             }
@@ -151,7 +151,7 @@ namespace scarecrow_core
         private static bool delete_task()
         {
             bool status;
-            if (new TaskService().RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
+            if (TaskService.Instance.RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
             {
                 try
                 {

@@ -46,7 +46,7 @@ namespace scarecrow_core
             Trace.WriteLine("Checking install ID", "info");
 
             // CreateSubKey creates HKLM\SOFTWARE\Scarecrow when absent, so this needs elevation.
-            RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Scarecrow", true);
+            using RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Scarecrow", true);
             string? reg_install_id = (string?)reg.GetValue("install_id");
 
             if (reg_install_id is not null)

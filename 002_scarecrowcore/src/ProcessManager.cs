@@ -187,7 +187,7 @@ public class ProcessManager
     private void extract_resource(string resource, string path)
     {
 
-        Stream stream = GetType().Assembly.GetManifestResourceStream(resource);
+        using Stream stream = GetType().Assembly.GetManifestResourceStream(resource);
         // Assumes the resource exists and fits in one Read call; a missing resource gives a null
         // stream.
         byte[] buffer = new byte[(int)stream.Length];

@@ -55,7 +55,8 @@ public class RegistryManager
 
                 // The first component that does not yet exist is recorded, so deleting it later
                 // removes the whole new branch. Existing keys are never recorded.
-                if (Registry.LocalMachine.OpenSubKey(reg_key_root, false) is null)
+                using RegistryKey existing_key = Registry.LocalMachine.OpenSubKey(reg_key_root, false);
+                if (existing_key is null)
                 {
                     Trace.WriteLine($"The new root for this key is: {reg_key_root}. Adding it to post cleanup list","reg");
                     scarecrow_registry_cleanup_list.Add(reg_key_root);

@@ -88,7 +88,7 @@ namespace scarecrow_core
 
             // The key must already exist and be writable by this process. Nothing here catches a
             // failure to open it.
-            var runKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Scarecrow", true);
+            using var runKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Scarecrow", true);
 
             // The autostart value marks that the scheduled task was set up, so the task is created
             // only on the first run that lacks the value.
