@@ -46,7 +46,7 @@ namespace scarecrow_core
         /// </summary>
         public static bool create_autostart_schedule_task()
         {
-            if (!scarecrow_startup_test_exists())
+            if (!scarecrow_startup_task_exists())
             {
                 if (create_task())
                 {
@@ -70,7 +70,7 @@ namespace scarecrow_core
         /// </summary>
         public static bool delete_autostart_schedule_task()
         {
-            if (scarecrow_startup_test_exists())
+            if (scarecrow_startup_task_exists())
             {
                 if (delete_task())
                 {
@@ -94,7 +94,7 @@ namespace scarecrow_core
         /// Scans every task under the root folder by name; the name must match the one registered
         /// in create_task exactly.
         /// </summary>
-        private static bool scarecrow_startup_test_exists()
+        private static bool scarecrow_startup_task_exists()
         {
             if (TaskService.Instance.RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
             {

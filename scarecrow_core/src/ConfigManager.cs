@@ -66,15 +66,15 @@ partial class ConfigManager
 
         foreach (XmlNode process_node in process_nodes)
         {
-            XmlNodeList process_name_node = process_node.SelectNodes("name");
+            XmlNodeList process_name_nodes = process_node.SelectNodes("name");
 
-            if (process_name_node is null || process_name_node.Count != 1)
+            if (process_name_nodes is null || process_name_nodes.Count != 1)
             {
                 Trace.WriteLine("No processes found in config file", "info");
                 continue;
             }
 
-            string process_name = process_name_node[0].InnerText;
+            string process_name = process_name_nodes[0].InnerText;
 
             process_node_values.Add(process_name);
         }

@@ -172,9 +172,9 @@ public class ProcessManager
     /// </summary>
     private bool check_process_already_running(string process_name)
     {
-        Process[] pname = Process.GetProcessesByName(process_name);
+        Process[] running_processes = Process.GetProcessesByName(process_name);
 
-        if (pname.Length == 0)
+        if (running_processes.Length == 0)
         {
             return false;
         }

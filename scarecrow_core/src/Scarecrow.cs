@@ -54,12 +54,12 @@ namespace scarecrow_core
         {
 
 
-            string datetimeStampPart = Assembly
+            string scarecrow_version = Assembly
 .GetEntryAssembly()
 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
 .InformationalVersion;
 
-            Trace.WriteLine($"Scarecrow_core:Scarecrow {datetimeStampPart} Started", "info");
+            Trace.WriteLine($"Scarecrow_core:Scarecrow {scarecrow_version} Started", "info");
 
             string cwd = System.IO.Directory.GetCurrentDirectory();
             string
@@ -170,18 +170,18 @@ namespace scarecrow_core
 
             try
             {
-                int proc_cnt = 0;
+                int registry_cnt = 0;
                 var r = new Random();
                 foreach (var ent in config_manager.get_registry_keys().OrderBy(x => r.Next()))
 
                 {
-                    string key = ent.Key;
-                    string value = ent.Value;
-                    registry_manager.create_registry_key(key, value);
-                    proc_cnt += 1;
+                    string registry_root = ent.Key;
+                    string registry_key = ent.Value;
+                    registry_manager.create_registry_key(registry_root, registry_key);
+                    registry_cnt += 1;
 
                     // A limit of 0 disables the cap, the same as for processes.
-                    if (REGISTRY_LIMIT != 0 && proc_cnt >= REGISTRY_LIMIT)
+                    if (REGISTRY_LIMIT != 0 && registry_cnt >= REGISTRY_LIMIT)
                     {
                         Trace.WriteLine($"Registry Limit hit", "info");
                         break;
