@@ -94,14 +94,13 @@ namespace scarecrow_core
             metric_data = new metric_data()
             {
                 device_id = metrics.device_id,
-                scarecrow_version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion.ToString(),
+                scarecrow_version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion,
             };
             
             Trace.WriteLine(metric_data.scarecrow_version,"info");
 
             metric_data.machine_name = Environment.MachineName;
-            OperatingSystem os_info = Environment.OSVersion;
-            metric_data.os_version = os_info.Version.ToString();
+            metric_data.os_version = Environment.OSVersion.Version.ToString();
             // The user name, machine name and licence holder are sent along with the version and
             // time zone.
             metric_data.user_name = Environment.UserName;

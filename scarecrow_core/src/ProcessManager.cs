@@ -51,8 +51,6 @@ public class ProcessManager
 
             string assembly_location = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            string scarecrow_exe_location = assembly_location + "\\scarecrow.exe";
-
             string new_process_directory = (assembly_location + "\\fake_processess");
 
             if (!Directory.Exists(new_process_directory))
@@ -108,7 +106,6 @@ public class ProcessManager
             Trace.WriteLine($"Stopping process with ID: {process_id}", "info");
             if (scarecrow_processes.ContainsKey(process_id))
             {
-                string proc_dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string scarecrow_proc_dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 string proc_path = scarecrow_proc_dir + "\\fake_processess\\" + scarecrow_processes[process_id] + ".exe";
 
