@@ -77,10 +77,10 @@ namespace scarecrow_tests
             Assert.Equal("FREE", scarecrow.license_manager.get_license_level());
             Assert.True(scarecrow.is_running());
             var decoys = running_decoys();
-            Assert.Equal(3, decoys.Count);
+            Assert.Equal(Scarecrow.get_process_limit(), decoys.Count);
             Assert.All(decoys, name => Assert.Contains(name, config_names));
             var created = scarecrow.registry_manager.get_running_registry_artifacts().ToList();
-            Assert.Equal(3, created.Count);
+            Assert.Equal(Scarecrow.get_registry_artifacts_limit(), created.Count);
             Assert.All(created, key => Assert.NotNull(Registry.LocalMachine.OpenSubKey(key)));
             Assert.Equal(1, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Scarecrow").GetValue("autostart"));
             Assert.True(task_exists());

@@ -30,7 +30,7 @@ namespace scarecrow_tests
             Application.Run(new scarecrow_tray.scarecrow_tray());
 
             Assert.True(running);
-            Assert.Equal(3, decoys);
+            Assert.Equal(Scarecrow.get_process_limit(), decoys);
             string log = File.ReadAllText(log_path);
             Assert.Contains("Problem with auto Update", log);
             Assert.Contains("Scarecrow Version: FREE", log);
@@ -50,7 +50,7 @@ namespace scarecrow_tests
                 var lists = settings.Controls.OfType<ListBox>().ToList();
                 Assert.Equal(scarecrow.process_manager.get_running_process_names(), lists[0].Items.Cast<string>());
                 Assert.Equal(scarecrow.registry_manager.get_running_registry_artifacts(), lists[1].Items.Cast<string>());
-                Assert.Equal(3, lists[0].Items.Count);
+                Assert.Equal(Scarecrow.get_process_limit(), lists[0].Items.Count);
                 var start_at_logon = settings.Controls.OfType<CheckBox>().Single();
                 Assert.True(start_at_logon.Checked);
 
